@@ -1,6 +1,5 @@
 namespace PelnoVia.Inspector {
-    public static class InspectionLayout {
-        public sealed class KeyBox { public int X, Y, Width, Height; }
+    public static partial class InspectionLayout {
         /// <summary>
         /// units[r][c] is the width of each key in key units; textWidths must have the same shape.
         /// </summary>

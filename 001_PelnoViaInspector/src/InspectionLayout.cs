@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace PelnoVia.Inspector
 {
-    public static class InspectionLayout
+    public static partial class InspectionLayout
     {
         public sealed class KeyBox { public int X, Y, Width, Height; }
         public sealed class StressGeometry { public KeyBox Preview; public KeyBox[] Cards; public int Height; }
