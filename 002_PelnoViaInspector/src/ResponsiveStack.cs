@@ -1,0 +1,30 @@
+/*
+ * A vertical stack of controls that scrolls when its content is taller than it, and widens each
+ * child tagged "stretch" to its client width, so pages follow the window's size.
+ */
+using System;
+using System.Windows.Forms;
+
+namespace PelnoVia.Inspector
+{
+    internal sealed class ResponsiveStack : FlowLayoutPanel
+    {
+        internal ResponsiveStack()
+        {
+            Dock = DockStyle.Fill;
+            FlowDirection = FlowDirection.TopDown;
+            WrapContents = false;
+            AutoScroll = true;
+        }
+
+        protected override void OnLayout(LayoutEventArgs e)
+        {
+            // Each width change lays the stack out again; the second pass finds every width set.
+            int width = ClientSize.Width - Padding.Horizontal;
+            foreach (Control child in Controls)
+                if (Equals(child.Tag, "stretch") && width - child.Margin.Horizontal > 0 && child.Width != width - child.Margin.Horizontal)
+                    child.Width = width - child.Margin.Horizontal;
+            base.OnLayout(e);
+        }
+    }
+}
