@@ -54,7 +54,7 @@ namespace PelnoVia.Inspector
         /// <summary>
         /// Unknown stage names pass through unchanged.
         /// </summary>
-        private static string StageName(string stage) => stage == "connecting" ? "连接工作端" : stage == "authorization" ? "验证工作端授权" : stage == "sending" ? "发送配置报告" : stage == "receipt" ? "等待工作端保存回执" : stage == "received" ? "工作端已接收配置" : stage;
+        internal static string StageName(string stage) => stage == "connecting" ? "连接工作端" : stage == "authorization" ? "验证工作端授权" : stage == "sending" ? "发送配置报告" : stage == "receipt" ? "等待工作端保存回执" : stage == "received" ? "工作端已接收配置" : stage;
         private void Record(StationEndpoint endpoint, string stage, long began, Exception error = null)
         {
             // Walks inner exceptions to reach a socket error code that may sit beneath wrapping

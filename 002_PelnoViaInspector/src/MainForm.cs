@@ -55,7 +55,7 @@ namespace PelnoVia.Inspector {
     // The client config file is read after the form is shown. The sender gets a getter for report,
     // so it always reads the latest collected report. Status events come from other threads and
     // are marshalled through Ui. Label text is only set when it changes, to avoid repaint flicker.
-    Shown+=async(s,e)=>{var client=JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"config/client.json")));cloudRelay=new CloudRelay((string)client["licenseServer"],(string)client["publicKey"]);sender=new ActiveSender((string)client["publicKey"],()=>report,null);sender.Suspend(receiveCode.Text.Length>0);sender.Status+=(m,bad)=>Ui(()=>{if(connection.Text!=m)connection.Text=m;connection.ForeColor=bad?Color.Firebrick:Color.FromArgb(45,55,75);});sender.Received+=()=>Ui(()=>receivedAt=DateTime.Now);sender.Start();refreshTimer.Start();await Collect();};
+    Shown+=async(s,e)=>{var client=JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"config/client.json")));cloudRelay=new CloudRelay((string)client["licenseServer"],(string)client["publicKey"]);sender=new ActiveSender((string)client["publicKey"],()=>report,new Discovery(host:(string)client["discoveryHost"]));sender.Suspend(receiveCode.Text.Length>0);sender.Status+=(m,bad)=>Ui(()=>{if(connection.Text!=m)connection.Text=m;connection.ForeColor=bad?Color.Firebrick:Color.FromArgb(45,55,75);});sender.Received+=()=>Ui(()=>receivedAt=DateTime.Now);sender.Start();refreshTimer.Start();await Collect();};
     ResumeLayout(true);
   }
 

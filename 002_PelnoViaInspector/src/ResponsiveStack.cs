@@ -19,8 +19,11 @@ namespace PelnoVia.Inspector
 
         protected override void OnLayout(LayoutEventArgs e)
         {
-            // Each width change lays the stack out again; the second pass finds every width set.
-            int width = ClientSize.Width - Padding.Horizontal;
+            // Each width change lays the stack out again; the second pass finds every width set. Where
+            // the vertical scroll bar lies inside the client area (as under Mono), its width is left
+            // out too.
+            int width = ClientSize.Width - Padding.Horizontal -
+                (VerticalScroll.Visible && ClientSize.Width == Width ? SystemInformation.VerticalScrollBarWidth : 0);
             foreach (Control child in Controls)
                 if (Equals(child.Tag, "stretch") && width - child.Margin.Horizontal > 0 && child.Width != width - child.Margin.Horizontal)
                     child.Width = width - child.Margin.Horizontal;

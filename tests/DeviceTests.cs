@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace PelnoVia.Inspector.Tests
+{
+    public class DeviceTests
+    {
+        // BluetoothTest awaits without ConfigureAwait(false), so each scan is started on the thread
+        // pool, away from xunit's synchronization context.
+        [Fact]
+        public async Task BluetoothScanWithoutDevicesEndsPendingWithBothErrors()
+        {
+            var reports = new List<(string State, string[] Names)>();
+            var clock = Stopwatch.StartNew();
+            await Task.Run(async () => { using (var scan = new BluetoothTest()) await scan.Run((state, names) => reports.Add((state, names))); });
+            var report = Assert.Single(reports);
+            Assert.Equal("pending", report.State);
+            var text = Assert.Single(report.Names);
+            Assert.StartsWith("未发现在线设备", text);
+            // The classic side fails in some way here (the test host is not our program); the
+            // low-power side reports the stand-in radio's error.
+            Assert.Contains("RadioNotAvailable", text);
+            Assert.InRange(clock.Elapsed.TotalSeconds, 24, 60);
+        }
+
+        [Fact]
+        public async Task StoppedBluetoothScanReportsNothing()
+        {
+            var reports = 0;
+            var clock = Stopwatch.StartNew();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Task.Run(async () =>
+            {
+                using (var scan = new BluetoothTest())
+                {
+                    var running = scan.Run((state, names) => reports++);
+                    await Task.Delay(1000);
+                    scan.Dispose();
+                    await running;
+                }
+            }));
+            Assert.Equal(0, reports);
+            Assert.True(clock.Elapsed.TotalSeconds < 10, "a stopped scan must end at once, not after the 25 s wait");
+        }
+    }
+}
