@@ -134,6 +134,7 @@ namespace PelnoVia.Inspector.Tests
                 var page = Page(tabs, "touchpad");
                 Pump();
                 var canvas = Application.OpenForms.OfType<TouchpadTest>().Single().Controls.OfType<TouchCanvas>().Single();
+                canvas.Reset();
                 Raise(canvas, "OnMouseMove", MouseButtons.None, 50, 50);
                 Assert.False(canvas.HasMovement);
                 Raise(canvas, "OnMouseMove", MouseButtons.None, 60, 55);

@@ -19,6 +19,7 @@ namespace PelnoVia.Inspector
 
         protected override void OnLayout(LayoutEventArgs e)
         {
+            bool scrolled = VerticalScroll.Visible;
             // Each width change lays the stack out again; the second pass finds every width set. Where
             // the vertical scroll bar lies inside the client area (as under Mono), its width is left
             // out too.
@@ -28,6 +29,8 @@ namespace PelnoVia.Inspector
                 if (Equals(child.Tag, "stretch") && width - child.Margin.Horizontal > 0 && child.Width != width - child.Margin.Horizontal)
                     child.Width = width - child.Margin.Horizontal;
             base.OnLayout(e);
+            // Showing or hiding the scroll bar changes the width left for the children.
+            if (VerticalScroll.Visible != scrolled) PerformLayout();
         }
     }
 }
