@@ -14,7 +14,7 @@ namespace Windows.Foundation
 
 namespace Windows.Devices.Bluetooth
 {
-    public enum BluetoothError { Success = 0, RadioNotAvailable = 1, ResourceInUse = 2, DeviceNotConnected = 3, OtherError = 4, DisabledByPolicy = 5, NotSupported = 6, DisabledByUser = 7, ConsentRequired = 8, TransportNotSupported = 9 }
+    public enum BluetoothError { Success = 0, RadioNotAvailable = 1 }
 }
 
 namespace Windows.Devices.Bluetooth.Advertisement

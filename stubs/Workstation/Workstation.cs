@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -25,7 +24,6 @@ namespace PelnoVia.Stubs
         private sealed class Station { public string Id, Name; public TcpListener Listener; public X25519PrivateKeyParameters Key; }
         private readonly UdpClient udp;
         private readonly Station[] stations;
-        private readonly bool cable;
         private readonly Action<string> log;
         private readonly HashSet<string> askers = new HashSet<string>();
         private volatile bool stopped;
@@ -38,8 +36,6 @@ namespace PelnoVia.Stubs
             this.log = log ?? (_ => { });
             udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
             Port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-            // Answers say whether they leave from a wired interface; loopback is not one.
-            cable = NetworkInterface.GetAllNetworkInterfaces().Any(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet && n.GetIPProperties().UnicastAddresses.Any(a => a.Address.Equals(IPAddress.Loopback)));
             stations = Enumerable.Range(1, count).Select(n => {
                 var listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
@@ -64,8 +60,9 @@ namespace PelnoVia.Stubs
                 JObject question;
                 try { question = JObject.Parse(Encoding.UTF8.GetString(query.Buffer)); } catch (JsonException) { continue; }
                 if (question["type"]?.ToString() != "discover" || question["version"]?.ToString() != "2") continue;
+                // Answers say whether they leave from a wired interface; loopback is not one.
                 foreach (var station in stations) {
-                    var answer = Encoding.UTF8.GetBytes(new JObject { ["type"] = "station", ["version"] = 2, ["id"] = station.Id, ["name"] = station.Name, ["port"] = ((IPEndPoint)station.Listener.LocalEndpoint).Port, ["cable"] = cable }.ToString(Formatting.None));
+                    var answer = Encoding.UTF8.GetBytes(new JObject { ["type"] = "station", ["version"] = 2, ["id"] = station.Id, ["name"] = station.Name, ["port"] = ((IPEndPoint)station.Listener.LocalEndpoint).Port, ["cable"] = false }.ToString(Formatting.None));
                     try { await udp.SendAsync(answer, answer.Length, query.RemoteEndPoint).ConfigureAwait(false); } catch (Exception) { }
                 }
                 if (askers.Add(query.RemoteEndPoint.ToString())) log("discovery from " + query.RemoteEndPoint + ": answered as " + stations.Length + " station(s)");
