@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace PelnoVia.Inspector.Tests
@@ -43,6 +45,34 @@ namespace PelnoVia.Inspector.Tests
             }));
             Assert.Equal(0, reports);
             Assert.True(clock.Elapsed.TotalSeconds < 10, "a stopped scan must end at once, not after the 25 s wait");
+        }
+    
+        // The test host is not our program, so ProbeProcess cannot start it from here: the built
+        // program is started in each mode and its output read as ProbeProcess reads it.
+        static (int Code, string Output, string Error) Child(string arguments)
+        {
+            var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelnoViaInspector.exe"), arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEndAsync();
+                var error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output.Result, error.Trim());
+            }
+        }
+
+        [Fact]
+        public void ChildModesAnswerInJsonOrWithAnErrorLine()
+        {
+            var collect = Child("--collect-probe");
+            Assert.Equal(0, collect.Code);
+            Assert.Equal("PF3K7Q2M", (string)JObject.Parse(collect.Output)["report"]["serial"]);
+            var cameras = Child("--cameras");
+            Assert.Empty((JArray)JObject.Parse(cameras.Output)["devices"]);
+            var bluetooth = Child("--bluetooth-probe");
+            Assert.Equal(1, bluetooth.Code);
+            Assert.EndsWith("[System.DllNotFoundException / 0x80131524]", HelperConsole.ErrorText(bluetooth.Error));
+            Assert.Equal("检测模式无效 [System.ArgumentException / 0x80070057]", HelperConsole.ErrorText(Child("--stress").Error));
         }
     }
 }
