@@ -2,7 +2,6 @@
  * The pass or fail button under an inspection item. Positive draws it in the pass colour, otherwise
  * in the fail colour; Confirmed fills it as the chosen result. A disabled button is drawn grey.
  */
-using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -21,12 +20,6 @@ namespace PelnoVia.Inspector
             Cursor = Cursors.Hand;
             SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
                 ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
-        }
-
-        protected override void OnEnabledChanged(EventArgs e)
-        {
-            base.OnEnabledChanged(e);
-            Invalidate();
         }
 
         protected override void OnPaint(PaintEventArgs e)
