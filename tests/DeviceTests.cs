@@ -2,14 +2,52 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace PelnoVia.Inspector.Tests
 {
+    // The device file is named by a process-wide variable: these tests run alone, in the ui collection.
+    [Collection("ui")]
     public class DeviceTests
     {
+        sealed class Devices : IDisposable
+        {
+            readonly string path = Path.GetTempFileName();
+            public Devices(string lines) { File.WriteAllText(path, lines); Environment.SetEnvironmentVariable("PELNOVIA_DEVICES_FILE", path); }
+            public void Dispose() { Environment.SetEnvironmentVariable("PELNOVIA_DEVICES_FILE", null); File.Delete(path); }
+        }
+
+        [Theory]
+        [InlineData("wifi 4 USB WLAN\nwifi 1 Intel(R) Wi-Fi 6 AX201 160MHz", "Wi-Fi：通过", "Wi-Fi 已成功连接，自动通过\nUSB WLAN、Intel(R) Wi-Fi 6 AX201 160MHz")]
+        [InlineData("wifi 4 Intel(R) Wi-Fi 6 AX201 160MHz", "Wi-Fi：待检测", "无线网卡已识别，尚未连接 Wi-Fi\nIntel(R) Wi-Fi 6 AX201 160MHz")]
+        [InlineData("ble Mi Smart Band 6", "Wi-Fi：待检测", "未读取到无线网卡，请在系统中核对\n")]
+        public void WifiPassesOnAConnectedAdapterAndOtherwiseStaysPending(string devices, string card, string status)
+        {
+            using (new Devices(devices))
+                MainFormTests.WithForm((form, tabs) =>
+                {
+                    var page = MainFormTests.Page(tabs, "wireless");
+                    MainFormTests.All(page).OfType<Button>().Single(b => b.Text == "开始 Wi-Fi 检测").PerformClick();
+                    Assert.Equal(card, MainFormTests.Card(form, 0));
+                    Assert.Contains(MainFormTests.All(page).OfType<Label>(), l => l.Text == status);
+                });
+        }
+
+        [Fact]
+        public async Task BluetoothScanPassesOnAnAdvertisingDevice()
+        {
+            var reports = new List<(string State, string[] Names)>();
+            using (new Devices("ble Mi Smart Band 6"))
+                await Task.Run(async () => { using (var scan = new BluetoothTest()) await scan.Run((state, names) => reports.Add((state, names))); });
+            var report = Assert.Single(reports);
+            Assert.Equal("passed", report.State);
+            Assert.Equal(new[] { "Mi Smart Band 6" }, report.Names);
+        }
+
         // BluetoothTest awaits without ConfigureAwait(false), so each scan is started on the thread
         // pool, away from xunit's synchronization context.
         [Fact]
@@ -17,13 +55,14 @@ namespace PelnoVia.Inspector.Tests
         {
             var reports = new List<(string State, string[] Names)>();
             var clock = Stopwatch.StartNew();
-            await Task.Run(async () => { using (var scan = new BluetoothTest()) await scan.Run((state, names) => reports.Add((state, names))); });
+            using (new Devices("wifi 1 Intel(R) Wi-Fi 6 AX201 160MHz"))
+                await Task.Run(async () => { using (var scan = new BluetoothTest()) await scan.Run((state, names) => reports.Add((state, names))); });
             var report = Assert.Single(reports);
             Assert.Equal("pending", report.State);
             var text = Assert.Single(report.Names);
             Assert.StartsWith("未发现在线设备", text);
             // The classic side fails in some way here (the test host is not our program); the
-            // low-power side reports the stand-in radio's error.
+            // low-power side, with no ble line, reports the stand-in radio's error.
             Assert.Contains("RadioNotAvailable", text);
             Assert.InRange(clock.Elapsed.TotalSeconds, 24, 60);
         }
@@ -33,6 +72,7 @@ namespace PelnoVia.Inspector.Tests
         {
             var reports = 0;
             var clock = Stopwatch.StartNew();
+            using (new Devices(""))
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Task.Run(async () =>
             {
                 using (var scan = new BluetoothTest())
@@ -69,9 +109,8 @@ namespace PelnoVia.Inspector.Tests
             Assert.Equal("PF3K7Q2M", (string)JObject.Parse(collect.Output)["report"]["serial"]);
             var cameras = Child("--cameras");
             Assert.Empty((JArray)JObject.Parse(cameras.Output)["devices"]);
-            var bluetooth = Child("--bluetooth-probe");
-            Assert.Equal(1, bluetooth.Code);
-            Assert.EndsWith("[System.DllNotFoundException / 0x80131524]", HelperConsole.ErrorText(bluetooth.Error));
+            using (new Devices("bluetooth 0 00:1A:7D:DA:71:13 小米蓝牙耳机\nbluetooth 1 A4:C1:38:5E:22:F0 "))
+                Assert.Equal(@"{""devices"":[{""name"":""小米蓝牙耳机""},{""name"":""A4:C1:38:5E:22:F0""}],""errorCode"":0}", Child("--bluetooth-probe").Output.Trim());
             Assert.Equal("检测模式无效 [System.ArgumentException / 0x80070057]", HelperConsole.ErrorText(Child("--stress").Error));
         }
     }

@@ -23,7 +23,7 @@ namespace PelnoVia.Inspector.Tests
         static void Raise(Control control, string method, MouseButtons button, int x = 0, int y = 0) =>
             control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { new MouseEventArgs(button, 1, x, y, 0) });
 
-        static void WithForm(Action<MainForm, TabControl> test)
+        internal static void WithForm(Action<MainForm, TabControl> test)
         {
             var form = new MainForm();
             try
@@ -34,8 +34,8 @@ namespace PelnoVia.Inspector.Tests
             }
             finally { form.Close(); form.Dispose(); Pump(100); }
         }
-        static TabPage Page(TabControl tabs, string tag) { tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => (string)p.Tag == tag); Pump(100); return tabs.SelectedTab; }
-        static string Card(MainForm form, int index) => All(form).OfType<InspectionResultCard>().ElementAt(index).AccessibleName;
+        internal static TabPage Page(TabControl tabs, string tag) { tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => (string)p.Tag == tag); Pump(100); return tabs.SelectedTab; }
+        internal static string Card(MainForm form, int index) => All(form).OfType<InspectionResultCard>().ElementAt(index).AccessibleName;
         static string Summary(MainForm form) => All(form).OfType<Label>().Single(l => l.Text.StartsWith("已通过")).Text;
 
         [Fact]
