@@ -68,7 +68,7 @@ namespace PelnoVia.Inspector.Tests
             Assert.Equal(0, collect.Code);
             Assert.Equal("PF3K7Q2M", (string)JObject.Parse(collect.Output)["report"]["serial"]);
             var cameras = Child("--cameras");
-            Assert.Empty((JArray)JObject.Parse(cameras.Output)["devices"]);
+            Assert.Equal("Integrated Webcam", (string)Assert.Single((JArray)JObject.Parse(cameras.Output)["devices"])["name"]);
             var bluetooth = Child("--bluetooth-probe");
             Assert.Equal(1, bluetooth.Code);
             Assert.EndsWith("[System.DllNotFoundException / 0x80131524]", HelperConsole.ErrorText(bluetooth.Error));
