@@ -108,10 +108,43 @@ namespace PelnoVia.Inspector.Tests
             Assert.Equal(0, collect.Code);
             Assert.Equal("PF3K7Q2M", (string)JObject.Parse(collect.Output)["report"]["serial"]);
             var cameras = Child("--cameras");
-            Assert.Empty((JArray)JObject.Parse(cameras.Output)["devices"]);
+            Assert.Equal("Integrated Webcam", (string)Assert.Single((JArray)JObject.Parse(cameras.Output)["devices"])["name"]);
             using (new Devices("bluetooth 0 00:1A:7D:DA:71:13 小米蓝牙耳机\nbluetooth 1 A4:C1:38:5E:22:F0 "))
                 Assert.Equal(@"{""devices"":[{""name"":""小米蓝牙耳机""},{""name"":""A4:C1:38:5E:22:F0""}],""errorCode"":0}", Child("--bluetooth-probe").Output.Trim());
             Assert.Equal("检测模式无效 [System.ArgumentException / 0x80070057]", HelperConsole.ErrorText(Child("--stress").Error));
+        }
+
+        // CameraSession cannot start the preview child from here either: the built program is
+        // started in --camera mode on a panel this test shows, and must end by itself once the
+        // panel's window is gone.
+        [Fact]
+        public void PreviewChildIsReadyOnAPanelAndEndsWhenItsWindowIsGone()
+        {
+            var form = new Form();
+            var panel = new Panel { Dock = DockStyle.Fill };
+            form.Controls.Add(panel);
+            try
+            {
+                form.Show();
+                MainFormTests.Pump();
+                var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelnoViaInspector.exe"), "--camera 0 " + panel.Handle.ToInt64()) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                using (new Devices("camera 640x480,1280x720 Test Camera"))
+                using (var child = Process.Start(start))
+                {
+                    try
+                    {
+                        child.StandardError.ReadToEndAsync();
+                        var ready = child.StandardOutput.ReadLineAsync();
+                        Assert.True(ready.Wait(15000), "the child did not answer within 15 s");
+                        Assert.Equal("READY", ready.Result);
+                        form.Dispose();
+                        MainFormTests.Pump();
+                        Assert.True(child.WaitForExit(10000), "the child must end once its window is gone");
+                    }
+                    finally { if (!child.HasExited) child.Kill(); }
+                }
+            }
+            finally { form.Dispose(); }
         }
     }
 }
