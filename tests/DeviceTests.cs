@@ -114,6 +114,20 @@ namespace PelnoVia.Inspector.Tests
             Assert.Equal("检测模式无效 [System.ArgumentException / 0x80070057]", HelperConsole.ErrorText(Child("--stress").Error));
         }
 
+        // The stand-in sound card takes the tones at about real time (2 x 2.05 s).
+        [Fact]
+        public void AudioChildPlaysRecordsAndReplaysOnTheFilesDevices()
+        {
+            var clock = Stopwatch.StartNew();
+            using (new Devices("speaker 扬声器 (Realtek(R) Audio)\nmicrophone 麦克风阵列 (Realtek(R) Audio)"))
+            {
+                var audio = Child("--audio 0 1 -1");
+                Assert.True(audio.Code == 0, audio.Error);
+                Assert.Equal(new[] { "microphoneOpening", "recording", "left", "leftDone", "right", "rightDone", "speak", "replay", "complete" }, audio.Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(line => (string)JObject.Parse(line)["stage"]));
+            }
+            Assert.InRange(clock.Elapsed.TotalSeconds, 4.5, 30);
+        }
+
         // CameraSession cannot start the preview child from here either: the built program is
         // started in --camera mode on a panel this test shows, and must end by itself once the
         // panel's window is gone.
