@@ -141,9 +141,8 @@ namespace PelnoVia.Inspector.Tests
             {
                 form.Show();
                 MainFormTests.Pump();
-                var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelnoViaInspector.exe"), "--camera 0 " + panel.Handle.ToInt64()) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
                 using (new Devices("camera 640x480,1280x720 Test Camera"))
-                using (var child = Process.Start(start))
+                using (var child = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelnoViaInspector.exe"), "--camera 0 " + panel.Handle.ToInt64()) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
                 {
                     try
                     {
