@@ -89,10 +89,12 @@ namespace PelnoVia.Inspector.Tests
     
         // The test host is not our program, so ProbeProcess cannot start it from here: the built
         // program is started in each mode and its output read as ProbeProcess reads it.
+        static Process Start(string arguments) =>
+            Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelnoViaInspector.exe"), arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+
         static (int Code, string Output, string Error) Child(string arguments)
         {
-            var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelnoViaInspector.exe"), arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var process = Process.Start(start))
+            using (var process = Start(arguments))
             {
                 var output = process.StandardOutput.ReadToEndAsync();
                 var error = process.StandardError.ReadToEnd();
@@ -142,7 +144,7 @@ namespace PelnoVia.Inspector.Tests
                 form.Show();
                 MainFormTests.Pump();
                 using (new Devices("camera 640x480,1280x720 Test Camera"))
-                using (var child = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelnoViaInspector.exe"), "--camera 0 " + panel.Handle.ToInt64()) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+                using (var child = Start("--camera 0 " + panel.Handle.ToInt64()))
                 {
                     try
                     {
