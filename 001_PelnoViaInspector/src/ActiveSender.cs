@@ -110,7 +110,7 @@ namespace PelnoVia.Inspector
             this.report = report;
             this.discovery.Error += error => Status?.Invoke("发现工作端未完成：" + error, true);
         }
-        public void Start() { discovery.Start(); Loop(); }
+        public void Start() { discovery.Start(); _ = Loop(); }
         /// <summary>
         /// Resetting sentAt ends the resend window, so the next tick may send at once.
         /// </summary>
