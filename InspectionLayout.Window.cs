@@ -1,3 +1,7 @@
+/*
+ * The layouts the main window uses: keys sized so that every label fits, and the overview's column
+ * count.
+ */
 namespace PelnoVia.Inspector {
     public static partial class InspectionLayout {
         /// <summary>
