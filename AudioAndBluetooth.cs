@@ -24,7 +24,7 @@ sealed class AudioSession:IDisposable {
   // is cleared only if no newer run has replaced it.
   if(my!=generation)throw new OperationCanceledException();var cancellation=new CancellationTokenSource();running=cancellation;active=RunCore(mode,record,device,stage,cancellation.Token);try{await active;}finally{if(ReferenceEquals(running,cancellation))running=null;cancellation.Dispose();}}
  static async Task RunCore(int mode,bool record,int device,Action<string,string>stage,CancellationToken token)
- { using var gate=CancellationTokenSource.CreateLinkedTokenSource(token);var context=SynchronizationContext.Current!;
+ { using var gate=CancellationTokenSource.CreateLinkedTokenSource(token);var context=SynchronizationContext.Current;
    using var process=new Process{StartInfo=new ProcessStartInfo(Application.ExecutablePath,"--audio "+mode+" "+(record?"1":"0")+" "+device){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8},EnableRaisingEvents=true};
    var completion=new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);var error="声音检测未完成";
    process.Exited+=(s,e)=>{try{completion.TrySetResult(process.ExitCode);}catch(InvalidOperationException){completion.TrySetCanceled();}};

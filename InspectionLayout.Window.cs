@@ -17,7 +17,7 @@ namespace PelnoVia.Inspector {
             for (int r = 0; r < units.Length; r++) for (int c = 0; c < units[r].Length; c++) minimum = System.Math.Max(minimum, (textWidths[r][c] + 18 * scale) / units[r][c]);
             // fit is the widest unit at which every non-empty row fits the available width; with
             // no rows it falls back to minimum.
-            double fit = System.Linq.Enumerable.Min(System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where((System.Collections.Generic.IEnumerable<double[]>)units, row => row.Length > 0), row => (available - pad * 2 - gap * (row.Length - 1)) / System.Linq.Enumerable.Sum(row)), minimum));
+            double fit = System.Linq.Enumerable.Min(System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(units, row => row.Length > 0), row => (available - pad * 2 - gap * (row.Length - 1)) / System.Linq.Enumerable.Sum(row)), minimum));
             // The unit is capped at 70 scaled pixels, but minimum takes priority over fit, so rows
             // may overflow the available width.
             double unit = System.Math.Max(minimum, System.Math.Min(70 * scale, fit));

@@ -177,7 +177,7 @@ namespace PelnoVia.Inspector {
         /// Records the stage before notifying, so the timeout message matches the stage even if the
         /// callback throws.
         /// </summary>
-        private static void Stage(string value, ref Action<string> progress, ref string stage) {
+        private static void Stage(string value, Action<string> progress, ref string stage) {
             stage = value;
             progress?.Invoke(value);
         }
@@ -202,7 +202,7 @@ namespace PelnoVia.Inspector {
                     // themselves.
                     using (token.Register(socket.Close)) {
                         try {
-                            Stage("connecting", ref progress, ref stage);
+                            Stage("connecting", progress, ref stage);
                             using (var connectTimeout = CancellationTokenSource.CreateLinkedTokenSource(token)) {
                                 connectTimeout.CancelAfter(connectTimeoutMilliseconds);
                                 using (connectTimeout.Token.Register(socket.Close)) {
@@ -215,7 +215,7 @@ namespace PelnoVia.Inspector {
                             }
                             token.ThrowIfCancellationRequested();
                             using (var stream = socket.GetStream()) {
-                                Stage("authorization", ref progress, ref stage);
+                                Stage("authorization", progress, ref stage);
                                 var pair = new X25519PrivateKeyParameters(new SecureRandom());
                                 var serverKey = pair.GeneratePublicKey().GetEncoded();
                                 var challenge = Random(24);
@@ -264,15 +264,14 @@ namespace PelnoVia.Inspector {
                                     // this instance accept only the same workstation until
                                     // SelectAnother clears it.
                                     ClaimedDeviceId = identity;
-                                    Stage("sending", ref progress, ref stage);
+                                    Stage("sending", progress, ref stage);
                                     await WriteFrame(stream, Encrypt(key, plaintext), token).ConfigureAwait(false);
-                                    Stage("receipt", ref progress, ref stage);
-                                    var keyCopy = key;
+                                    Stage("receipt", progress, ref stage);
                                     var receipt = await ReadFrame(stream, 1024, token).ConfigureAwait(false);
-                                    if (Utf8.GetString(Decrypt(keyCopy, receipt)) != "RECEIVED") {
+                                    if (Utf8.GetString(Decrypt(key, receipt)) != "RECEIVED") {
                                         throw new InvalidDataException("回执无效");
                                     }
-                                    Stage("received", ref progress, ref stage);
+                                    Stage("received", progress, ref stage);
                                 } finally {
                                     Array.Clear(secret, 0, secret.Length);
                                     Array.Clear(key, 0, key.Length);
