@@ -395,7 +395,7 @@ namespace PelnoVia.Inspector
             // Reads entry index from the catalog's screenColors array, which needs at least 16
             // entries, each with hex and name fields.
             var color = Catalog.Data["screenColors"][index];
-            BackColor = System.Drawing.ColorTranslator.FromHtml((string)color["hex"]);
+            BackColor = ColorTranslator.FromHtml((string)color["hex"]);
             seen.Add(index);
             // After three left clicks on a fresh test, indices 0 to 3 have been shown and Progress
             // receives 4 of 16.
